@@ -1,0 +1,7 @@
+namespace NativeDsqSignatureApp
+{
+    public interface ILoggerService
+    {
+        void Log(string message);
+    }
+}

@@ -1,0 +1,15 @@
+namespace NativeDsqSignatureApp
+{
+    public class NativeMessageRequest
+    {
+        public NativeMessageRequest()
+        {
+        }
+
+        public int commandCode { get; set; }
+
+        public string[] commandData { get; set; }
+
+        public string id { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+using System.Threading;
+
+namespace NativeDsqSignatureApp
+{
+    public interface IPipeServerService
+    {
+        Task StartAsync(CancellationToken token);
+    }
+}

@@ -1,0 +1,7 @@
+namespace NativeDsqSignatureApp
+{
+    public interface IRequestProcessorService
+    {
+        bool Process(string jsonRequest, ref string jsonResponse);
+    }
+}
