@@ -1,5 +1,3 @@
-using NativeDsqSignatureShared.Logging;
-
 namespace NativeDsqSignatureApp
 {
     public class NativeDsqSignatureAppRunner

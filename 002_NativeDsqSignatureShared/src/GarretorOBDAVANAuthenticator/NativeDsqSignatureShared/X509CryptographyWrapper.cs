@@ -156,9 +156,13 @@ namespace NativeDsqSignatureApp
             var container = GetCertificateContainer(certificate2);
             using (var cngKey = TryGetRsaViaKsp(container))
             {
+#if NETFRAMEWORK
+                CmsSigner cmsSigner = new CmsSigner(certificate2);
+#else
                 CmsSigner cmsSigner = cngKey != null
                     ? new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, certificate2, cngKey)
                     : new CmsSigner(certificate2);
+#endif
 
                 cmsSigner.IncludeOption = X509IncludeOption.EndCertOnly;
                 signedDocument.ComputeSignature(cmsSigner, false);

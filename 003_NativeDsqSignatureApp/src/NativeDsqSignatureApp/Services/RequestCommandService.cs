@@ -40,7 +40,7 @@ namespace NativeDsqSignatureApp
 
             // Validate that the received command contains the right number of parameters...!!!
             if (commandData == null || commandData.Length != 1 || string.IsNullOrEmpty(commandData[0]))
-                throw new NativeMessageException(NativeMessageErrorCode.ERR_5001_INVALID_NUMBER_COMMMAND_DATA);
+                throw new NativeMessageException(NativeMessageErrorCode.INVALID_COMMAND_DATA);
 
             var tempResultData = new string[1];
 
@@ -62,7 +62,7 @@ namespace NativeDsqSignatureApp
             // Validate that the received command contains the right number of parameters...!!!
             if (commandData == null || commandData.Length != 1 || (!commandData[0].Equals("en") && !commandData[0].Equals("fr")))
             {
-                throw new NativeMessageException(NativeMessageErrorCode.ERR_5001_INVALID_NUMBER_COMMMAND_DATA);
+                throw new NativeMessageException(NativeMessageErrorCode.INVALID_COMMAND_DATA);
             }
 
             var tempResultData = new string[3];
@@ -98,7 +98,7 @@ namespace NativeDsqSignatureApp
 
             // Validate that the received command contains the right number of parameters...!!!
             if (commandData == null || commandData.Length != 3 || string.IsNullOrEmpty(commandData[0]) || string.IsNullOrEmpty(commandData[1]) || string.IsNullOrEmpty(commandData[2]))
-                throw new NativeMessageException(NativeMessageErrorCode.ERR_5001_INVALID_NUMBER_COMMMAND_DATA);
+                throw new NativeMessageException(NativeMessageErrorCode.INVALID_COMMAND_DATA);
 
             var tempResultData = new string[2];
 

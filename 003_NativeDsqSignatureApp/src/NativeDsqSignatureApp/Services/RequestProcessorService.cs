@@ -67,12 +67,12 @@ namespace NativeDsqSignatureApp
                     }
                     else
                     {
-                        throw (new NativeMessageException(NativeMessageErrorCode.ERR_5004_INVALID_JSON_REQUEST_MESSAGE));
+                        throw (new NativeMessageException(NativeMessageErrorCode.INVALID_REQUEST));
                     }
                 }
                 catch (Exception)
                 {
-                    throw (new NativeMessageException(NativeMessageErrorCode.ERR_5004_INVALID_JSON_REQUEST_MESSAGE));
+                    throw (new NativeMessageException(NativeMessageErrorCode.INVALID_REQUEST));
                 }
 
                 // Store a copy of the original request...
@@ -83,38 +83,38 @@ namespace NativeDsqSignatureApp
                 //
 
                 // Smart Card: Select Certificate
-                if (request.commandCode == NativeMessageRequestCode.NMRC_0000_SMART_CARD_SELECT_CERTIFICATE)
+                if (request.commandCode == (int)NativeMessageCommandCode.SELECT_CERTIFICATE)
                 {
                     status = this.requestCommandService.SelectCertificate(request.commandData, ref commandResultData);
                 }
 
                 // Smart Card: Sign message
-                else if (request.commandCode == NativeMessageRequestCode.NMRC_0001_SMART_CARD_SIGN_DATA)
+                else if (request.commandCode == (int)NativeMessageCommandCode.SIGN_MESSAGE)
                 {
                     status = this.requestCommandService.SignMessage(request.commandData, ref commandResultData);
                 }
 
                 // Ping Sidecar
-                else if (request.commandCode == NativeMessageRequestCode.NMRC_0003_SMART_CARD_PING)
+                else if (request.commandCode == (int)NativeMessageCommandCode.NO_OP)
                 {
                     status = true;
                 }
 
                 // Detect Smart Card Insertion
-                else if (request.commandCode == NativeMessageRequestCode.NMRC_0005_SC_DETECT_SMART_CARD_INSERTION)
+                else if (request.commandCode == (int)NativeMessageCommandCode.DETECTED_SMART_CARD)
                 {
                     status = this.requestCommandService.DetectSmartCard(request.commandData, ref commandResultData);
                 }
 
                 else
                 {
-                    throw (new NativeMessageException(NativeMessageErrorCode.ERR_5008_INVALID_COMMAND_CODE));
+                    throw (new NativeMessageException(NativeMessageErrorCode.UNKNOWN_COMMAND_CODE));
                 }
 
                 // Assign the results of the request
                 response.commandResultData = commandResultData;
-                response.errorCode = (int)NativeMessageErrorCode.ERR_0000_SUCCESS;
-                if (request.commandCode == NativeMessageRequestCode.NMRC_0001_SMART_CARD_SIGN_DATA)
+                response.errorCode = (int)NativeMessageErrorCode.SUCCESS;
+                if (request.commandCode == (int)NativeMessageCommandCode.SIGN_MESSAGE)
                 {
                     this.trayStateService.SetState(TrayState.Ok);
                 }
@@ -136,7 +136,7 @@ namespace NativeDsqSignatureApp
                 response.commandResultData = new string[1];
                 response.commandResultData[0] = ex.Message;
 
-                response.errorCode = (int)NativeMessageErrorCode.ERR_5015_JSON_APPLICATION_UNEXPECTED_EXCEPTION;
+                response.errorCode = (int)NativeMessageErrorCode.UNABLE_TO_PROCESS_COMMAND;
                 this.trayStateService.SetState(TrayState.Error);
                 this.loggerService.Log($"Exception during Process: {ex.ToString()}");
             }
@@ -161,8 +161,8 @@ namespace NativeDsqSignatureApp
         {
             var version = $"\"version\":\"{typeof(RequestProcessorService).Assembly.GetName().Version.Major.ToString()}\"";
             var originalRequest = $"\"originalRequest\":{jsonRequest}";
-            var errorCode = $"\"errorCode\":{((int)NativeMessageErrorCode.ERR_5016_UNHANDLED_APPLICATION_UNEXPECTED_EXCEPTION).ToString()}";
-            var errorMessage = $"\"commandResultData\":[\"{NativeMessageErrorCode.ERR_5016_UNHANDLED_APPLICATION_UNEXPECTED_EXCEPTION.ToString()}\"]";
+            var errorCode = $"\"errorCode\":{((int)NativeMessageErrorCode.UNABLE_TO_PRODUCE_RESPONSE).ToString()}";
+            var errorMessage = $"\"commandResultData\":[\"{NativeMessageErrorCode.UNABLE_TO_PRODUCE_RESPONSE.ToString()}\"]";
 
             return "{" + errorMessage + "," + errorCode + "," + originalRequest + "," + version + "}";
         }
