@@ -20,7 +20,8 @@ namespace NativeDsqSignature.Tests
             var cngKeyService = new CngKeyService(tray, logger);
             var processor = new RequestProcessorService(
                 new RequestCommandService(new X509CertificateService(), cngKeyService), logger, tray);
-            var server = new PipeServerService(processor, logger, tray, "GarretorDsqSignaturePipe_" + Environment.UserName);
+            // The host names its pipe after the user; a user name of the test's own leaves a running sidecar's pipe alone.
+            var server = new PipeServerService(processor, logger, tray, "GarretorDsqSignaturePipe_dsq-relay-test");
             using var cts = new CancellationTokenSource();
             var serverTask = Task.Run(() => server.StartAsync(cts.Token));
 
@@ -29,6 +30,7 @@ namespace NativeDsqSignature.Tests
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
+                EnvironmentVariables = { ["USER"] = "dsq-relay-test" },
             })!;
             try
             {

@@ -111,7 +111,7 @@ namespace NativeDsqSignatureApp
             try
             {
                 store.Open(OpenFlags.ReadOnly);
-                certificates = store.Certificates;
+                certificates = new X509Certificate2Collection(store.Certificates);
             }
             catch (Exception)
             {
