@@ -65,7 +65,7 @@ namespace NativeDsqSignatureApp
             var contextMenu = new ContextMenuStrip();
             contextMenu.Items.Add(MENU_OPEN_LOGS, null, (s, e) =>
             {
-                string logFilePath = Path.Combine(Path.GetTempPath(), "GarretorQHRAuthenticatorLog.txt");
+                string logFilePath = Path.Combine(Path.GetTempPath(), "GarretorOBDAVANAuthenticatorLog.txt");
                 if (File.Exists(logFilePath))
                 {
                     Process.Start(new ProcessStartInfo(logFilePath) { UseShellExecute = true });
@@ -75,6 +75,7 @@ namespace NativeDsqSignatureApp
                     MessageBox.Show(IS_FRENCH ? "Le fichier journal n'existe pas encore." : "Log file does not exist yet.", APP_NAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             });
+            contextMenu.Items.Add(MENU_DIAGNOSTICS, null, (s, e) => RunCertutilDiagnostics());
             contextMenu.Items.Add(MENU_CLEANUP, null, (s, e) =>
             {
                 CleanupLegacyUserRegistry();
