@@ -116,11 +116,14 @@ namespace NativeDsqSignature.Tests
             var signedXml = new SignedXml(document);
             signedXml.LoadXml(document.DocumentElement);
             Assert.True(signedXml.CheckSignature(_certificates.Valid, true));
+            Assert.Equal(SignedXml.XmlDsigRSASHA256Url, signedXml.SignatureMethod);
+            Assert.Equal(SignedXml.XmlDsigSHA256Url, ((Reference)signedXml.SignedInfo.References[0]!).DigestMethod);
             Assert.Contains(">hello<", result[0]);
 
             var signedCms = new SignedCms();
             signedCms.Decode(Convert.FromBase64String(result[1]));
             signedCms.CheckSignature(true);
+            Assert.Equal("2.16.840.1.101.3.4.2.1", signedCms.SignerInfos[0].DigestAlgorithm.Value);
             Assert.Equal(_certificates.Valid.Thumbprint, signedCms.SignerInfos[0].Certificate.Thumbprint);
             Assert.Equal("hello", Encoding.UTF8.GetString(signedCms.ContentInfo.Content));
         }
@@ -144,6 +147,16 @@ namespace NativeDsqSignature.Tests
 
             Assert.Equal(new[] { "True" }, present);
             Assert.Equal(new[] { "False" }, absent);
+        }
+
+        [Fact]
+        public void DetectRunsOnTheCommandServiceBuiltWithoutArguments()
+        {
+            string[] result = null!;
+
+            new RequestCommandService().DetectSmartCard(new[] { "dsq-test-card-" + Guid.NewGuid().ToString("N") }, ref result);
+
+            Assert.Equal(new[] { "False" }, result);
         }
 
         [Theory]

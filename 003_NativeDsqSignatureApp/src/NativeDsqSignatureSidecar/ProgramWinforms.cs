@@ -52,6 +52,7 @@ namespace NativeDsqSignatureSidecar
                     }, 
                     onRestart: () => {
                         _cts.Cancel();
+                        mutex.Dispose(); // let the new instance take the single-instance mutex
                         Application.Restart();
                     });
 

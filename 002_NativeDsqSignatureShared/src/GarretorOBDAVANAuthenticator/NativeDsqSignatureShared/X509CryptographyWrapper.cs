@@ -165,6 +165,7 @@ namespace NativeDsqSignatureApp
 #endif
 
                 cmsSigner.IncludeOption = X509IncludeOption.EndCertOnly;
+                cmsSigner.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1"); // SHA-256
                 signedDocument.ComputeSignature(cmsSigner, false);
             }
 
@@ -193,11 +194,11 @@ namespace NativeDsqSignatureApp
             keyInfoData.AddClause(certData);
 
             reference.AddTransform(new XmlDsigExcC14NTransform());
-            reference.DigestMethod = "http://www.w3.org/2000/09/xmldsig#sha1";
+            reference.DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256";
             reference.Uri = "#" + signatureType;
             signedXml.KeyInfo = keyInfoData;
             signedXml.Signature.SignedInfo.CanonicalizationMethod = "http://www.w3.org/2001/10/xml-exc-c14n#";
-            signedXml.Signature.SignedInfo.SignatureMethod = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
+            signedXml.Signature.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
             signedXml.AddObject(data);
             signedXml.AddReference(reference);
 

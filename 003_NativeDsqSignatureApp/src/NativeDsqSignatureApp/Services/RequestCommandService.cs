@@ -17,6 +17,7 @@ namespace NativeDsqSignatureApp
         public RequestCommandService()
         {
             x509CertificateService = new X509CertificateService();
+            cngKeyService = new CngKeyService();
             loggerService = new LoggerService();
         }
 
