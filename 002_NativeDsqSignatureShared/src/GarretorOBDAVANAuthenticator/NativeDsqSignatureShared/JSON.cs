@@ -24,8 +24,7 @@ namespace NativeDsqSignatureApp
 
         public static T Deserialize<T>(string json)
         {
-            T deserializedString;
-            deserializedString = default;
+            T deserializedObject = default;
 
             using (var mStream = new MemoryStream())
             {
@@ -37,10 +36,10 @@ namespace NativeDsqSignatureApp
 
                 mStream.Position = 0;
 
-                deserializedString = (T)deserializer.ReadObject(mStream);
+                deserializedObject = (T)deserializer.ReadObject(mStream);
             }
 
-            return deserializedString;
+            return deserializedObject;
         }
     }
 }
