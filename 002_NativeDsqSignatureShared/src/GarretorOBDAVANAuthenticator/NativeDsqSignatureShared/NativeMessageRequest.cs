@@ -2,10 +2,6 @@ namespace NativeDsqSignatureApp
 {
     public class NativeMessageRequest
     {
-        public NativeMessageRequest()
-        {
-        }
-
         public int commandCode { get; set; }
 
         public string[] commandData { get; set; }

@@ -2,10 +2,6 @@ namespace NativeDsqSignatureApp
 {
     public class NativeMessageResponse
     {
-        public NativeMessageResponse()
-        {
-        }
-
         public string[] commandResultData { get; set; }
 
         public int errorCode { get; set; }
