@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Formats.Asn1;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -40,12 +41,25 @@ namespace NativeDsqSignature.Tests
 
         private X509Certificate2 Import(string name, string notBefore, string notAfter)
         {
-            Run("openssl", $"req -new -newkey rsa:2048 -nodes -keyout {name}.key -subj \"/CN={name} {_tag}\" -out {name}.csr "
+            // Mono leaves a store certificate without its key when a private number of the key is a byte short.
+            do Run("openssl", $"genrsa -traditional -out {name}.key 2048");
+            while (!FullLengthKey(name + ".key"));
+            Run("openssl", $"req -new -key {name}.key -subj \"/CN={name} {_tag}\" -out {name}.csr "
                 + $"-addext \"subjectAltName=otherName:1.3.6.1.4.1.311.20.2.3;UTF8:{Upn(name)},email:{Upn(name)}\"");
             Run("openssl", $"ca -selfsign -batch -notext -config ca.cnf -keyfile {name}.key -in {name}.csr -startdate {notBefore} -enddate {notAfter} -out {name}.pem");
             Run("openssl", $"pkcs12 -export -in {name}.pem -inkey {name}.key -passout pass:test -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -out {name}.pfx");
             Run("certmgr", $"-add -c -p test My {name}.pfx");
             return new X509Certificate2(Path.Combine(_dir, name + ".pem"));
+        }
+
+        private bool FullLengthKey(string keyFile)
+        {
+            Run("openssl", $"rsa -in {keyFile} -traditional -outform DER -out key.der");
+            AsnReader key = new AsnReader(File.ReadAllBytes(Path.Combine(_dir, "key.der")), AsnEncodingRules.DER).ReadSequence();
+            key.ReadInteger(); // version
+            int[] lengths = Enumerable.Range(0, 8).Select(i => key.ReadIntegerBytes().ToArray().SkipWhile(b => b == 0).Count()).ToArray();
+            // modulus, public exponent, private exponent, two primes, two exponents, coefficient
+            return lengths[2] == lengths[0] && lengths.Skip(3).All(length => length == lengths[0] / 2);
         }
 
         private void Run(string program, string arguments)
